@@ -6,7 +6,7 @@ namespace PriveRex;
 static class SelfUpdate
 {
     public const string AfterUpdateArg = "--after-update";
-    public static string ExePath => Environment.ProcessPath ?? Application.ExecutablePath;
+    public static string ExePath => Application.ExecutablePath;
     static string OldPath => ExePath + ".old";
     public static string NewPath => ExePath + ".new";
 

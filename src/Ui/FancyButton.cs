@@ -5,7 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Windows.Forms;
-using static PriveRex.Native;
+using static PriveRex.Ui.Native;
 
 namespace PriveRex.Ui;
 
@@ -44,7 +44,7 @@ internal class FancyButton : Control
             else using (var b = new SolidBrush(Theme.Bg)) g.FillRectangle(b, ClientRectangle);
         }
 
-        m.Result = 1;
+        m.Result = (IntPtr)1;
     }
 
     private bool _busy, _danger, _closeStyle;
@@ -60,6 +60,9 @@ internal class FancyButton : Control
     private static readonly Stopwatch Clock = Stopwatch.StartNew();
     private static double Now => Clock.Elapsed.TotalSeconds;
     private float Dpi => DeviceDpi / 96f;
+    private int _dpi;
+    /// <summary>DPI of the screen the control is on; Mono's WinForms has no Control.DeviceDpi.</summary>
+    public new int DeviceDpi { get { if (_dpi == 0) using (var g = CreateGraphics()) _dpi = (int)g.DpiX; return _dpi; } }
 
     /// <summary>Screen Y the info row (dot/text, skeleton) is centered on: 66 CSS px under the button's bottom line, rounded to whole device px.</summary>
     public float InfoRowY => MathF.Round(Top + ButtonRect.Bottom + 66f * Dpi);
@@ -214,7 +217,7 @@ internal class FancyButton : Control
 
     private SkelLayout Skeleton()
     {
-        var row = new StatusRow(DotKind.Online, L.T("serverOnline"), L.T("currentOnline"), "0");
+        var row = new StatusRow(DotKind.Online, Localizer.Translate("serverOnline"), Localizer.Translate("currentOnline"), "0");
         float s = Dpi;
         var key = (DeviceDpi, Width, ButtonRect.Bottom, row.Label, row.Detail);
         if (_skel != null && _skelKey == key) return _skel;
