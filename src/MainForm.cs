@@ -82,7 +82,7 @@ internal sealed class MainForm : Form
 
         _newsPage = Page("newsTitle");
         _newsState = Add(_newsPage, new Label { Bounds = new Rectangle(40, 80, 680, 24), ForeColor = Theme.Muted });
-        var scroller = Add(_newsPage, new Panel { Bounds = new Rectangle(40, 80, 680, 340), AutoScroll = true });
+        var scroller = Add(_newsPage, new Panel { Bounds = new Rectangle(40, 110, 680, 316), AutoScroll = true });
         _newsCanvas = Add(scroller, new PictureBox { Bounds = new Rectangle(0, 0, 660, 10) });
         _newsCanvas.Paint += PaintNews;
         _newsCanvas.MouseMove += (_, e) => _newsCanvas.Cursor = LinkAt(e.Location) != null ? Cursors.Hand : Cursors.Default;
@@ -168,7 +168,7 @@ internal sealed class MainForm : Form
 
     FancyButton NewButton(Control parent, string key, Rectangle bounds, Action click, bool primary = false)
     {
-        var b = Add(parent, new FancyButton { Text = L(key), Bounds = bounds, Primary = primary, FontPx = 13, Radius = 10 });
+        var b = Add(parent, new FancyButton { Text = L(key), Bounds = bounds, Primary = primary, FontPx = 13, Radius = 10, InsetCss = 1, BottomCss = 1 });
         b.Click += (_, _) => click();
         _buttons.Add(b);
         return b;
@@ -185,7 +185,8 @@ internal sealed class MainForm : Form
         File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings));
     }
 
-    static void Open(string target) => Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
+    /// <summary>Opens a folder or a link with the system's opener.</summary>
+    static void Open(string target) => Process.Start(new ProcessStartInfo("explorer.exe", $"\"{target}\"") { UseShellExecute = false })?.Dispose();
 
     void Caption(string text, bool error = false) => Button.SetCaption(text, error);
 
@@ -333,12 +334,14 @@ internal sealed class MainForm : Form
         if (game == null) { Caption(L("gameNotStarted"), true); SetButton("play", Play); return; }
         var started = DateTime.Now;
         Caption(L("gameRunning"));
-        SetButton("closeGame", () =>
+        SetButton("closeGame", async () =>
         {
             Busy(L("closing"));
-            Task.Run(() => { if (!game.CloseMainWindow() || !game.WaitForExit(5000)) game.Kill(); });
+            if (game.CloseMainWindow()) await Task.Delay(5000);
+            try { game.Kill(); } catch (InvalidOperationException) { }
         }, true);
-        await Task.Run(game.WaitForExit);
+        // Polled: Mono's WaitForExit does not wait for a process it did not start.
+        while (Process.GetProcessesByName("valheim").Length > 0) await Task.Delay(1000);
         bool first = Settings.PlayMinutes == 0;
         Save(Settings with
         {
@@ -472,6 +475,7 @@ internal sealed class MainForm : Form
         foreach (var layout in _layouts) layout.Dispose();
         _layouts = (Posts ?? new()).Select(p => News.Layout(p, _newsCanvas.Width, Button.DeviceDpi / 96f)).ToList();
         _newsCanvas.Height = (int)_layouts.Sum(l => l.Height + 24) + 1;
+        ((Panel)_newsCanvas.Parent!).AutoScrollPosition = Point.Empty;
         _newsCanvas.Invalidate();
     }
 
