@@ -24,19 +24,22 @@ internal sealed class MainForm : Form
     internal SyncPlan? Plan;
     internal List<NewsPost>? Posts;
     Updater? _updater;
-    Action? _action;
+    internal Action? ButtonAction;
+    internal string CaptionText = "";
     readonly List<FancyButton> _buttons = new();
     readonly List<Panel> _pages = new();
     readonly Panel _main, _settingsPage, _modsPage, _newsPage, _feedbackPage, _confirmPage;
     internal readonly FancyButton Button;
-    readonly Label _ping, _folder, _settingsMessage, _newsState, _fbTitle, _fbSub, _fbDiscord, _fbHint, _fbMessage, _confirmTitle, _confirmSub;
+    readonly Label _ping, _folder, _settingsMessage, _fbSub, _fbDiscord, _fbHint, _confirmTitle, _confirmSub;
+    internal readonly Label _newsState, _fbTitle, _fbMessage;
     readonly Label[] _install;
     readonly LinkLabel _newsLink;
     readonly FlowLayoutPanel _modsList;
     readonly PictureBox _newsCanvas;
-    readonly TextBox _fbBox;
-    readonly FancyButton _remove, _fbSend, _fbSkip, _confirmYes, _confirmNo;
-    Action _onYes = () => { }, _onNo = () => { };
+    internal readonly TextBox _fbBox;
+    readonly FancyButton _fbSend, _fbSkip, _confirmYes, _confirmNo;
+    internal readonly FancyButton _remove;
+    internal Action _onYes = () => { }, _onNo = () => { };
     string _fbKind = "first";
     List<NewsLayout> _layouts = new();
 
@@ -62,7 +65,7 @@ internal sealed class MainForm : Form
             new Label { Text = L(t), Bounds = new Rectangle(40, 170 + 30 * i, 680, 26), TextAlign = ContentAlignment.MiddleCenter, Visible = false,
                         ForeColor = i == 1 ? Theme.Text : Theme.Muted })).ToArray();
         _ping = Add(_main, new Label { Bounds = new Rectangle(20, 470, 720, 20), ForeColor = Theme.Muted, Font = Theme.Ui(12, false), Visible = false });
-        Button = NewButton(_main, "play", new Rectangle(176, 334, 408, 136), () => _action?.Invoke(), true);
+        Button = NewButton(_main, "play", new Rectangle(176, 334, 408, 136), () => ButtonAction?.Invoke(), true);
         Button.InsetCss = 12;
         Button.BottomCss = 72;
         Button.FontPx = 16;
@@ -188,7 +191,11 @@ internal sealed class MainForm : Form
     /// <summary>Opens a folder or a link with the system's opener.</summary>
     static void Open(string target) => Process.Start(new ProcessStartInfo("explorer.exe", $"\"{target}\"") { UseShellExecute = false })?.Dispose();
 
-    void Caption(string text, bool error = false) => Button.SetCaption(text, error);
+    void Caption(string text, bool error = false)
+    {
+        CaptionText = text;
+        Button.SetCaption(text, error);
+    }
 
     void SetButton(string key, Action action, bool close = false)
     {
@@ -196,14 +203,14 @@ internal sealed class MainForm : Form
         Button.Busy = false;
         Button.Progress = null;
         Button.CloseStyle = close;
-        _action = action;
+        ButtonAction = action;
     }
 
     void Busy(string caption)
     {
         Caption(caption);
         Button.Busy = true;
-        _action = null;
+        ButtonAction = null;
     }
 
     IProgress<long> ProgressFor(long total)
@@ -504,7 +511,7 @@ internal sealed class MainForm : Form
         return null;
     }
 
-    void GotIt()
+    internal void GotIt()
     {
         if (Posts is { Count: > 0 }) Save(Settings with { SeenNewsTs = Posts.Max(p => p.Ts) });
         _newsLink.Text = L("news");
