@@ -217,7 +217,8 @@ internal sealed class MainForm : Form
     {
         long done = 0;
         Button.Progress = 0;
-        return new Progress<long>(n => Button.Progress = total > 0 ? (double)(done += n) / total : 1);
+        // Reports are posted, so one may arrive after the button moved on: those are dropped.
+        return new Progress<long>(n => { if (Button.Progress != null) Button.Progress = total > 0 ? (double)(done += n) / total : 1; });
     }
 
     // --- install, game folder, update check, updates ---

@@ -31,6 +31,8 @@ public class WindowTests
         Assert.Equal(Localizer.TranslateFormat("updateNeededMods", "1.5"), form.CaptionText);
         form.ButtonAction!();
         Ui.Until(() => form.Button.Text == L("play"));
+        Application.DoEvents();
+        Assert.Null(form.Button.Progress);
         Assert.True(File.Exists(Path.Combine(game, "BepInEx/a.dll")));
     }
 
