@@ -177,12 +177,12 @@ internal sealed class MainForm : Form
         return b;
     }
 
-    internal void Show(Panel page)
+    void Show(Panel page)
     {
         foreach (var p in _pages) p.Visible = p == page;
     }
 
-    internal void Save(Settings settings)
+    void Save(Settings settings)
     {
         Settings = settings;
         File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings));
@@ -281,7 +281,7 @@ internal sealed class MainForm : Form
         catch { Caption(L("offline"), true); SetButton("retry", Check); }
     }
 
-    internal async void UpdateSelf(LauncherInfo launcher)
+    async void UpdateSelf(LauncherInfo launcher)
     {
         Busy("");
         try
@@ -319,7 +319,7 @@ internal sealed class MainForm : Form
 
     // --- play ---
 
-    internal void Play()
+    void Play()
     {
         var steam = SteamLocator.SteamExe();
         if (steam == null) { Caption(L("noSteam"), true); return; }
@@ -406,7 +406,7 @@ internal sealed class MainForm : Form
         }, Close);
     }
 
-    internal void Confirm(string title, string text, string yes, string no, Action onYes, Action onNo)
+    void Confirm(string title, string text, string yes, string no, Action onYes, Action onNo)
     {
         _confirmTitle.Text = L(title);
         _confirmSub.Text = text;
@@ -437,7 +437,7 @@ internal sealed class MainForm : Form
 
     // --- mods ---
 
-    internal void ShowMods()
+    void ShowMods()
     {
         _modsList.Controls.Clear();
         Label Line(string text, Color color, float px = 14, bool bold = false) => Add(_modsList, new Label
@@ -500,7 +500,7 @@ internal sealed class MainForm : Form
         }
     }
 
-    internal string? LinkAt(Point p)
+    string? LinkAt(Point p)
     {
         float top = 0;
         foreach (var layout in _layouts)
