@@ -23,7 +23,7 @@ internal static class Endpoints
     // build, so a machine-wide env override doesn't silently win over it.
     private static string? Env(string name)
     {
-        var value = System.Environment.GetEnvironmentVariable(name);
+        var value = Environment.GetEnvironmentVariable(name);
         if (IsDebug && value is not null && value.Contains("landeto.example", StringComparison.OrdinalIgnoreCase))
             return null;
         return value;

@@ -66,7 +66,7 @@ internal static class News
             {
                 var font = Theme.Ui(px * layout.Scale, run.Bold);
                 lineH = Math.Max(lineH, Theme.LineHeight(font));
-                float w = Theme.Measure(Measurer, word, font), x = lines[^1].Toks.LastOrDefault() is { } last ? last.X + last.Wt : 0;
+                float w = Theme.Measure(Measurer, word, font), x = lines[^1].Toks.LastOrDefault() is { } last ? last.X + last.Advance : 0;
                 if (x > 0 && x + w > max) { lines.Add(new NewsLine()); x = 0; }
                 bool link = word.StartsWith("http://", StringComparison.Ordinal) || word.StartsWith("https://", StringComparison.Ordinal);
                 lines[^1].Toks.Add(new NewsTok(word, font, x, w, Theme.Measure(Measurer, word + " ", font), link ? word : null));

@@ -28,7 +28,7 @@ internal record NewsBlock(string Type, string Align, List<NewsRun>? Runs,
                           List<List<NewsRun>>? Items, int Width, Bitmap? Image);
 internal record NewsPost(long Ts, string Summary, List<NewsBlock> Blocks);
 
-internal record NewsTok(string Text, Font Font, float X, float W, float Wt, string? Url = null);
+internal record NewsTok(string Text, Font Font, float X, float W, float Advance, string? Url = null);
 internal class NewsLine
 {
     public readonly List<NewsTok> Toks = new();

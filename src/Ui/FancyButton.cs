@@ -112,7 +112,7 @@ internal class FancyButton : Control
         bool now = false;
         if (IsHandleCreated && Visible)
         {
-            var p = System.Windows.Forms.Control.MousePosition;
+            var p = MousePosition;
             now = IsUnderCursor(this, p) && ButtonRect.Contains(PointToClient(p));   // over this window AND inside the button shape
         }
 
@@ -221,25 +221,25 @@ internal class FancyButton : Control
         float s = Dpi;
         var key = (DeviceDpi, Width, ButtonRect.Bottom, row.Label, row.Detail);
         if (_skel != null && _skelKey == key) return _skel;
-        var f14 = Theme.Ui(13f * s, false);
-        var f14b = Theme.Ui(13f * s, true);
-        var f18b = Theme.Ui(14f * s, true);
+        var fn = Theme.Ui(13f * s, false);
+        var fb = Theme.Ui(13f * s, true);
+        var fs = Theme.Ui(14f * s, true);
         float bin = 8f * s, dotR = 4f * s;
-        string detal = row.Detail + " ";
+        string detail = row.Detail + " ";
         using var g = CreateGraphics();
-        float w1 = Theme.Measure(g, row.Label, f14);
-        float wSep = Theme.Measure(g, "·", f18b);
-        float w2 = Theme.Measure(g, detal.TrimEnd(), f14);
-        float w3 = Theme.Measure(g, row.Count!, f14b);
+        float w1 = Theme.Measure(g, row.Label, fn);
+        float wSep = Theme.Measure(g, "·", fs);
+        float w2 = Theme.Measure(g, detail.TrimEnd(), fn);
+        float w3 = Theme.Measure(g, row.Count!, fb);
         float top = MathF.Round(ButtonRect.Bottom + 22f * s);
-        float lineH = Theme.LineHeight(f14), dx = 0f;
+        float lineH = Theme.LineHeight(fn), dx = 0f;
         float x1 = dx + 2f * dotR + bin, x2 = x1 + w1 + bin, x3 = x2 + wSep + bin, x4 = x3 + w2 + 6f * s;
         using var path = new GraphicsPath();
         path.AddEllipse(dx, top + lineH / 2f - dotR, 2 * dotR, 2 * dotR);
-        AddInk(path, row.Label, f14, x1, top);
-        AddInk(path, "·", f18b, x2, top);
-        AddInk(path, detal.TrimEnd(), f14, x3, top);
-        AddInk(path, row.Count!, f14b, x4, top);
+        AddInk(path, row.Label, fn, x1, top);
+        AddInk(path, "·", fs, x2, top);
+        AddInk(path, detail.TrimEnd(), fn, x3, top);
+        AddInk(path, row.Count!, fb, x4, top);
         var bounds = path.GetBounds();
         float ox = MathF.Round(Width / 2f - (bounds.Left + bounds.Width / 2f));
         _skel = new SkelLayout(top, lineH, top + lineH / 2f, 9f * s, dx + ox, x2 + ox + wSep / 2f, 4f * s, dotR,
@@ -269,8 +269,8 @@ internal class FancyButton : Control
         var fb = Theme.Ui(13f * s, true);
         var fs = Theme.Ui(14f * s, true);
         float bin = 8f * s, dotR = 4f * s;
-        string detal = row.Count != null ? row.Detail + " " : row.Detail;
-        float wL = Theme.Measure(g, row.Label, fn), wSep = Theme.Measure(g, "·", fs), wD = Theme.Measure(g, detal.TrimEnd(), fn);
+        string detail = row.Count != null ? row.Detail + " " : row.Detail;
+        float wL = Theme.Measure(g, row.Label, fn), wSep = Theme.Measure(g, "·", fs), wD = Theme.Measure(g, detail.TrimEnd(), fn);
         float top = MathF.Round(ButtonRect.Bottom + 22f * s), lineH = Theme.LineHeight(fn);
         float dx = 0f;                                             // dot at 2·dotR so its left edge is the group's left edge
         float x1 = dx + 2 * dotR + bin, x2 = x1 + wL + bin, x3 = x2 + wSep + bin, x4 = x3 + wD + (row.Count != null ? 6f * s : 0f);
@@ -278,18 +278,18 @@ internal class FancyButton : Control
         path.AddEllipse(dx, top + lineH / 2f - dotR, 2 * dotR, 2 * dotR);
         AddInk(path, row.Label, fn, x1, top);
         AddInk(path, "·", fs, x2, top);
-        AddInk(path, detal.TrimEnd(), fn, x3, top);
+        AddInk(path, detail.TrimEnd(), fn, x3, top);
         if (row.Count != null) AddInk(path, row.Count, fb, x4, top);
         var bounds = path.GetBounds();
         float ox = MathF.Round(Width / 2f - (bounds.Left + bounds.Width / 2f));
         _dotCenter = new PointF(dx + ox + dotR, top + lineH / 2f);
-        using var bBlack = new SolidBrush(Theme.Muted);
+        using var bMuted = new SolidBrush(Theme.Muted);
         using var bSep = new SolidBrush(Color.FromArgb(128, Theme.Muted));
-        using var bWhite = new SolidBrush(Theme.Text);
-        Theme.DrawText(g, row.Label, fn, bBlack, MathF.Round(x1 + ox), top);
+        using var bText = new SolidBrush(Theme.Text);
+        Theme.DrawText(g, row.Label, fn, bMuted, MathF.Round(x1 + ox), top);
         Theme.DrawText(g, "·", fs, bSep, MathF.Round(x2 + ox), top);
-        Theme.DrawText(g, detal, fn, bBlack, MathF.Round(x3 + ox), top);
-        if (row.Count != null) Theme.DrawText(g, row.Count, fb, bWhite, MathF.Round(x4 + ox), top);
+        Theme.DrawText(g, detail, fn, bMuted, MathF.Round(x3 + ox), top);
+        if (row.Count != null) Theme.DrawText(g, row.Count, fb, bText, MathF.Round(x4 + ox), top);
     }
 
     private static void AddInk(GraphicsPath path, string text, Font font, float x, float y)
@@ -430,7 +430,7 @@ internal class FancyButton : Control
     }
 
     private const double ShinePeriod = 3.0;
-    private const double ShineFrac = 0.3666666666666667;
+    private const double ShineFrac = 1.1 / ShinePeriod;
     private double _shineStart = double.NaN;
 
     /// <summary>Position (0..1) in the 3 s shine period; the sweep runs during the first <see cref="ShineFrac"/> of it.

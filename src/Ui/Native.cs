@@ -47,7 +47,7 @@ namespace PriveRex.Ui
         /// Keys are compared with the default case-sensitive comparer. Entries containing {0} are
         /// composite format strings meant for TranslateFormat, not for Translate.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, string> D = new()
+        private static readonly System.Collections.Generic.Dictionary<string, string> Texts = new()
         {
             ["play"] = "Играть",
             ["update"] = "Обновить",
@@ -137,7 +137,7 @@ namespace PriveRex.Ui
         /// An unknown key returns the key itself, so a missing text shows its key name instead of
         /// throwing. A null key still throws from TryGetValue.
         /// </summary>
-        public static string Translate(string key) => D.TryGetValue(key, out var v) ? v : key;
+        public static string Translate(string key) => Texts.TryGetValue(key, out var v) ? v : key;
         /// <summary>
         /// For example, ("ping", 42) gives "Пинг: 42 мс". An unknown key becomes the format string
         /// itself. Passing fewer arguments than the text has placeholders makes string.Format throw
