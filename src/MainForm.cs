@@ -17,6 +17,8 @@ internal sealed class MainForm : Form
     static string SettingsPath => Path.Combine(Program.AppDir, "settings.json");
     static string L(string key) => Localizer.Translate(key);
     static string LF(string key, params object[] args) => Localizer.TranslateFormat(key, args);
+    /// <summary>Space between news posts, in px.</summary>
+    const float PostGap = 24;
     static string Mb(long bytes) => (bytes / 1048576.0).ToString("0.#");
 
     internal Settings Settings;
@@ -399,11 +401,14 @@ internal sealed class MainForm : Form
     void FeedbackDone()
     {
         if (_fbKind == "first") { Save(Settings with { FeedbackPending = false }); Show(_main); return; }
-        Confirm("fbConfirmTitle", L("fbConfirmSub"), "fbDelete", "fbChanged", () =>
-        {
-            try { Uninstaller.RemoveEverything(Settings.GameDir); Close(); }
-            catch (Exception e) { _confirmSub.Text = LF("removeFailed", e.Message); }
-        }, Close);
+        Confirm("fbConfirmTitle", L("fbConfirmSub"), "fbDelete", "fbChanged", () => Uninstall(_confirmSub), Close);
+    }
+
+    /// <summary>Removes the mods and the launcher and closes; a failure is shown in <paramref name="message"/>.</summary>
+    void Uninstall(Label message)
+    {
+        try { Uninstaller.RemoveEverything(Settings.GameDir); Close(); }
+        catch (Exception e) { message.Text = LF("removeFailed", e.Message); }
     }
 
     void Confirm(string title, string text, string yes, string no, Action onYes, Action onNo)
@@ -431,8 +436,7 @@ internal sealed class MainForm : Form
     internal void RemoveAll()
     {
         if (!_remove.Danger) { _remove.Text = L("removeConfirm"); _remove.Danger = true; return; }
-        try { Uninstaller.RemoveEverything(Settings.GameDir); Close(); }
-        catch (Exception e) { _settingsMessage.Text = LF("removeFailed", e.Message); }
+        Uninstall(_settingsMessage);
     }
 
     // --- mods ---
@@ -482,7 +486,7 @@ internal sealed class MainForm : Form
         _newsLink.Text = L("news") + (Unread ? " ●" : "");
         foreach (var layout in _layouts) layout.Dispose();
         _layouts = (Posts ?? new()).Select(p => News.Layout(p, _newsCanvas.Width, Button.DeviceDpi / 96f)).ToList();
-        _newsCanvas.Height = (int)_layouts.Sum(l => l.Height + 24) + 1;
+        _newsCanvas.Height = (int)_layouts.Sum(l => l.Height + PostGap) + 1;
         ((Panel)_newsCanvas.Parent!).AutoScrollPosition = Point.Empty;
         _newsCanvas.Invalidate();
     }
@@ -496,7 +500,7 @@ internal sealed class MainForm : Form
         foreach (var layout in _layouts)
         {
             foreach (var (x, y, draw) in layout.Items) draw(e.Graphics, x, top + y);
-            top += layout.Height + 24;
+            top += layout.Height + PostGap;
         }
     }
 
@@ -507,7 +511,7 @@ internal sealed class MainForm : Form
         {
             foreach (var (x, y, w, h, url) in layout.Links)
                 if (p.X >= x && p.X < x + w && p.Y >= top + y && p.Y < top + y + h) return url;
-            top += layout.Height + 24;
+            top += layout.Height + PostGap;
         }
         return null;
     }
